@@ -2,13 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace GarriNex.SecurePlayer.Security;
 
-public enum CaptureProtectionLevel
-{
-    None,
-    BlackInCapture,
-    Excluded,
-}
-
 public static class CaptureProtection
 {
     private const uint WdaNone = 0x00000000;
