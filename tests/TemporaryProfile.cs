@@ -10,15 +10,14 @@ namespace GarriNex.SecurePlayer.Tests;
 /// test runs, so that no test touches the real profile.</summary>
 internal static class TemporaryProfile
 {
-    internal static readonly string Root = Path.Combine(Path.GetTempPath(), "garrinex-tests-" + Guid.NewGuid().ToString("N"));
-
     [ModuleInitializer]
     internal static void Redirect()
     {
+        var root = Path.Combine(Path.GetTempPath(), "garrinex-tests-" + Guid.NewGuid().ToString("N"));
         // GetFolderPath gives an empty path for a folder that does not exist yet.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
-        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Root, "tmp"));
-        if (!StartupDiagnostics.Folder.StartsWith(Root, StringComparison.Ordinal) || !Path.GetTempPath().StartsWith(Root, StringComparison.Ordinal))
-            throw new InvalidOperationException("The player's folders could not be moved under " + Root + "; the tests run on Linux only.");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(root, "tmp"));
+        if (!StartupDiagnostics.Folder.StartsWith(root, StringComparison.Ordinal) || !Path.GetTempPath().StartsWith(root, StringComparison.Ordinal))
+            throw new InvalidOperationException("The player's folders could not be moved under " + root + "; the tests run on Linux only.");
     }
 }
