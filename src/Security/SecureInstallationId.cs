@@ -10,7 +10,7 @@ public static class SecureInstallationId
 
     public static string GetOrCreate()
     {
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarriNexAcademy", "SecurePlayer");
+        var folder = StartupDiagnostics.Folder;
         var path = Path.Combine(folder, "installation.bin");
         Directory.CreateDirectory(folder);
 
