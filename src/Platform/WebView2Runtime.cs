@@ -88,9 +88,11 @@ internal static class WebView2Runtime
         try
         {
             using var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
-            // The subject must name Microsoft and the chain must validate; any exception,
-            // including an unsigned file, yields false and so cancels the install.
-            return certificate.Subject.Contains("O=Microsoft Corporation", StringComparison.Ordinal)
+            // The signature must still cover the file, the subject must name Microsoft and the
+            // chain must validate; any exception, including an unsigned file, yields false and so
+            // cancels the install.
+            return Security.Authenticode.IsIntact(path)
+                && certificate.Subject.Contains("O=Microsoft Corporation", StringComparison.Ordinal)
                 && certificate.Verify();
         }
         catch { return false; }

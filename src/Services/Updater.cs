@@ -11,7 +11,7 @@ internal static class Updater
          + Uri.EscapeDataString(version) + ".exe?v=" + Uri.EscapeDataString(version);
 
     /// <summary>Télécharge l'installeur dans un dossier temporaire propre à l'application, puis
-    /// vérifie qu'il ressemble à un vrai installeur avant de le rendre.</summary>
+    /// vérifie qu'il s'agit d'un vrai installeur, signé par l'éditeur du lecteur, avant de le rendre.</summary>
     internal static async Task<string> DownloadAsync(string version,
         IProgress<double> progress, CancellationToken cancellation)
     {
@@ -37,9 +37,13 @@ internal static class Updater
             }
         }
         // Un installeur réel pèse plusieurs mégaoctets et porte la signature MZ du
-        // PE : une réponse trop courte ou sans ce marqueur n'est jamais exécutée.
+        // PE : une réponse trop courte ou sans ce marqueur n'est jamais exécutée, pas plus
+        // qu'un fichier dont la signature n'est pas intacte ou vient d'un autre éditeur que
+        // celui du lecteur en cours.
         using var check = File.OpenRead(target);
-        if (check.Length < 1_000_000 || check.ReadByte() != 'M' || check.ReadByte() != 'Z')
+        if (check.Length < 1_000_000 || check.ReadByte() != 'M' || check.ReadByte() != 'Z'
+            || Security.Authenticode.Publisher(target) is not { } publisher
+            || publisher != Security.Authenticode.Publisher(Environment.ProcessPath))
             throw new InvalidDataException("Le fichier de mise à jour reçu est invalide.");
         return target;
     }
