@@ -30,13 +30,13 @@ public partial class App : Application
             StartupDiagnostics.Record("background", args.Exception.GetBaseException());
             args.SetObserved();
         };
-        var protocolArgument = e.Args.FirstOrDefault(a => a.StartsWith("garrinex-player:", StringComparison.OrdinalIgnoreCase));
+        var protocolArgument = e.Args.FirstOrDefault(a => a.StartsWith(ProtocolScheme + ":", StringComparison.OrdinalIgnoreCase));
         // The process that creates the named mutex owns it and becomes the player; any later
         // launch only forwards its protocol argument, or "activate" when there is none, and then
         // exits.
-        _singleInstance = new Mutex(true, MutexName, out var ownsSecondaryGuard);
-        _ownsSingleInstance = ownsSecondaryGuard;
-        if (!ownsSecondaryGuard)
+        _singleInstance = new Mutex(true, MutexName, out var createdNew);
+        _ownsSingleInstance = createdNew;
+        if (!createdNew)
         {
             var delivered = TrySendToRunningInstance(protocolArgument ?? "activate", pipeName: PipeName);
             // When the pipe cannot be reached, bringing the existing window forward still counts
@@ -167,9 +167,9 @@ public partial class App : Application
             if (_ownsSingleInstance) { _singleInstance?.ReleaseMutex(); _ownsSingleInstance = false; }
             _singleInstance?.Dispose();
             _singleInstance = null;
-            var process = Environment.ProcessPath;
-            if (!string.IsNullOrWhiteSpace(process))
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(process) { UseShellExecute = false });
+            var executable = Environment.ProcessPath;
+            if (!string.IsNullOrWhiteSpace(executable))
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = false });
         }
         catch (Exception ex) { StartupDiagnostics.Record("restart", ex); }
         Shutdown();
@@ -205,20 +205,20 @@ public partial class App : Application
     {
         try
         {
-            var process = Environment.ProcessPath ?? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
-            if (string.IsNullOrWhiteSpace(process)) return;
+            var executable = Environment.ProcessPath ?? System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
+            if (string.IsNullOrWhiteSpace(executable)) return;
 
             // The scheme is registered under HKCU on every start, so the browser link always opens
             // the executable that is currently running, without needing administrator rights.
-            using (var protocol = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\garrinex-player"))
+            using (var protocol = Microsoft.Win32.Registry.CurrentUser.CreateSubKey($@"Software\Classes\{ProtocolScheme}"))
             {
                 protocol.SetValue(null, "URL:GarriNex Secure Player");
                 protocol.SetValue("URL Protocol", "");
             }
-            using (var icon = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\garrinex-player\DefaultIcon"))
-                icon.SetValue(null, $"\"{process}\",0");
-            using var command = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Classes\garrinex-player\shell\open\command")!;
-            command.SetValue(null, $"\"{process}\" \"%1\"");
+            using (var icon = Microsoft.Win32.Registry.CurrentUser.CreateSubKey($@"Software\Classes\{ProtocolScheme}\DefaultIcon"))
+                icon.SetValue(null, $"\"{executable}\",0");
+            using var command = Microsoft.Win32.Registry.CurrentUser.CreateSubKey($@"Software\Classes\{ProtocolScheme}\shell\open\command")!;
+            command.SetValue(null, $"\"{executable}\" \"%1\"");
         }
         catch (Exception ex) { StartupDiagnostics.Record("protocol", ex); }
     }
