@@ -22,7 +22,6 @@ internal static class GraphicsMode
 
     internal static void Apply(PlayerSettings settings, string[] args)
     {
-        var tier = RenderCapability.Tier >> 16;
         // Un signe restant signifie que la tentative précédente ne s'est pas terminée : c'est
         // précisément le cas des ordinateurs qui meurent dans le pilote graphique.
         var crashed = File.Exists(SentinelPath);
@@ -40,10 +39,10 @@ internal static class GraphicsMode
             RememberSoftware(settings, "previous-launch");
             Use("previous-launch");
         }
-        else if (tier == 0)
+        else if (Tier == 0)
             Use("tier0");
 
-        StartupDiagnostics.Info("render", IsSoftware ? "software-" + Reason : "gpu-tier" + tier);
+        StartupDiagnostics.Info("render", IsSoftware ? "software-" + Reason : "gpu-tier" + Tier);
 
         try
         {
