@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace GarriNex.SecurePlayer.Services;
 
 public sealed record UpcomingCourse(string Id, int ShortId, string Title, string? City,
